@@ -1,0 +1,231 @@
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace Talrenix.FileLogging.LoggingProvider;
+
+public class FileLoggingProvider : ILoggerProvider
+{
+    public const int LOGLEVELPAD = 12;
+    public const int CATEGORYNAMEPAD = 20;
+
+    private readonly string _absoluteLogFilePath = "";
+    private readonly bool _keepFileStreamOpen;
+    private readonly List<LogLevel> _enabledLogLevels;
+    private readonly StreamWriter? _writer;
+    private readonly object _lock = new();
+
+
+    /// <summary>
+    ///     Construct a FileLogger and setup the log file path. The FileLogger will open the filepath on each and every 'Log'
+    ///     request
+    /// </summary>
+    /// <param name="logFileName">Name of the Log File</param>
+    /// <param name="logFilePath">Filepath to log directory</param>
+    /// <exception cref="Exception"></exception>
+    public FileLoggingProvider(string logFileName, string logFilePath)
+    {
+        _keepFileStreamOpen = true;
+        _absoluteLogFilePath = SetupLogFile(logFileName, logFilePath, LogRollingInterval.None);
+        if (_keepFileStreamOpen)
+        {
+            _writer = new StreamWriter(_absoluteLogFilePath, true) { AutoFlush = true };
+        }
+        else
+        {
+            _writer = null;
+        }
+    }
+
+    /// <summary>
+    ///     Construct a FileLogger and setup the log file path.
+    /// </summary>
+    /// <param name="logFileName">Name of the Log File</param>
+    /// <param name="logFilePath">Filepath to log directory</param>
+    /// <param name="keepFileStreamOpen">
+    ///     Logger will not keep the filestream open if false, this is useful if another process
+    ///     wants to read in the logfile without locking
+    /// </param>
+    /// <exception cref="Exception"></exception>
+    public FileLoggingProvider(string logFileName, string logFilePath, bool keepFileStreamOpen)
+    {
+        _keepFileStreamOpen = keepFileStreamOpen;
+        _absoluteLogFilePath = SetupLogFile(logFileName, logFilePath, LogRollingInterval.None);
+        if (_keepFileStreamOpen)
+        {
+            _writer = new StreamWriter(_absoluteLogFilePath, true) { AutoFlush = true };
+        }
+        else
+        {
+            _writer = null;
+        }
+    }
+
+    /// <summary>
+    ///     Construct a FileLogger and setup the log file path.
+    /// </summary>
+    /// <param name="logFileName">Name of the Log File</param>
+    /// <param name="logFilePath">Filepath to log directory</param>
+    /// <param name="keepFileStreamOpen">
+    ///     Logger will not keep the filestream open if false, this is useful if another process
+    ///     wants to read in the logfile without locking
+    /// </param>
+    /// <param name="interval">How frequently to roll the log files</param>
+    /// <exception cref="Exception"></exception>
+    public FileLoggingProvider(string logFileName, string logFilePath, bool keepFileStreamOpen,
+        LogRollingInterval interval)
+    {
+        _keepFileStreamOpen = keepFileStreamOpen;
+        _absoluteLogFilePath = SetupLogFile(logFileName, logFilePath, interval);
+        if (_keepFileStreamOpen)
+        {
+            _writer = new StreamWriter(_absoluteLogFilePath, true) { AutoFlush = true };
+        }
+        else
+        {
+            _writer = null;
+        }
+    }
+
+    /// <summary>
+    ///     Construct a FileLogger and setup the log file path.
+    /// </summary>
+    /// <param name="logFileName">Name of the Log File</param>
+    /// <param name="logFilePath">Filepath to log directory</param>
+    /// <param name="keepFileStreamOpen">
+    ///     Logger will not keep the filestream open if false, this is useful if another process
+    ///     wants to read in the logfile without locking
+    /// </param>
+    /// <param name="interval">How frequently to roll the log files</param>
+    /// <param name="options">Settings for file logging</param>
+    /// <exception cref="Exception"></exception>
+    public FileLoggingProvider(string logFileName, string logFilePath, bool keepFileStreamOpen, LogRollingInterval interval, IOptions<FileLoggingSettings> options)
+    {
+        _keepFileStreamOpen = keepFileStreamOpen;
+        _absoluteLogFilePath = SetupLogFile(logFileName, logFilePath, interval);
+        _enabledLogLevels = options.Value.EnabledLogLevels ?? new List<LogLevel>();
+        if (_keepFileStreamOpen)
+        {
+            _writer = new StreamWriter(_absoluteLogFilePath, true) { AutoFlush = true };
+        }
+        else
+        {
+            _writer = null;
+        }
+    }
+
+    /// <summary>
+    ///     Create a new FileLogger (that is from Microsoft.Extensions.Logging)
+    /// </summary>
+    /// <param name="categoryName">Name the category for this logger</param>
+    /// <returns>a FileLogger</returns>
+    public ILogger CreateLogger(string categoryName)
+    {
+        if (categoryName.Contains('.'))
+        {
+            categoryName = categoryName.Split('.').Last();
+        }
+
+        if (_keepFileStreamOpen)
+        {
+            return new FileLogger(_lock, _writer, categoryName, _enabledLogLevels);
+        }
+
+        return new FileLogger(_lock, _absoluteLogFilePath, categoryName, _enabledLogLevels);
+    }
+
+    /// <summary>
+    ///     Dispose of or close the FileLogger
+    /// </summary>
+    public void Dispose()
+    {
+        if (_keepFileStreamOpen)
+        {
+            _writer?.Dispose();
+        }
+
+        GC.SuppressFinalize(this);
+    }
+
+    /// <summary>
+    ///     Setup the filepath for the log
+    /// </summary>
+    /// <param name="logFileName">Name of the log file</param>
+    /// <param name="logFilePath">The filepath to create the log file inside</param>
+    /// <returns></returns>
+    /// <exception cref="Exception"></exception>
+    private string SetupLogFile(string logFileName, string logFilePath, LogRollingInterval interval)
+    {
+        ArgumentException.ThrowIfNullOrEmpty(logFileName);
+        ArgumentException.ThrowIfNullOrEmpty(logFilePath);
+
+        // Set the path up in the event that an exception is generated 
+        var absoluteLogFilePath = logFilePath + logFileName;
+
+        try
+        {
+            // Remove extension, we want to add the date after name and before extension
+            var ext = Path.GetExtension(logFileName);
+            var fileName = Path.GetFileNameWithoutExtension(logFileName);
+            
+            // Add rolling interval if required
+            fileName += CalculateRollingIntervalFilenameSubstring(interval);
+            
+            // Add back in the extension and create the absolute path
+            if (string.IsNullOrEmpty(ext))
+            {
+                absoluteLogFilePath = Path.Combine(logFilePath, fileName + ".log");
+            }
+            else
+            {
+                absoluteLogFilePath = Path.Combine(logFilePath, fileName + ext);
+            }
+        }
+        catch (Exception ex)
+        {
+            throw new Exception($"An error occurred while setting up rolling interval for log '{logFileName}'. " +
+                                $"{ex.Message}");
+        }
+
+        try
+        {
+            if (!File.Exists(absoluteLogFilePath))
+            {
+                var file = File.Create(absoluteLogFilePath);
+                file.Dispose();
+            }
+        }
+        catch (Exception ex)
+        {
+            throw new Exception($"An error occurred while setting up FileLoggingProvider " +
+                                $"'{absoluteLogFilePath}'. {ex.Message}");
+        }
+
+        return absoluteLogFilePath;
+    }
+
+    private string CalculateRollingIntervalFilenameSubstring(LogRollingInterval interval)
+    {
+        switch (interval)
+        {
+            case LogRollingInterval.None:
+                return "";
+            case LogRollingInterval.ApplicationStart:
+                var fourDigitSecond = ((double)DateTime.Now.Millisecond / 1000).ToString("F4").Substring(2);
+                return $"_{DateTime.Now.ToString("yyyy-MM-dd").Replace("-", "")}_{fourDigitSecond}";
+            case LogRollingInterval.Hour:
+                return $"_{DateTime.Now.ToString("yyyy-MM-dd-HH").Replace("-", "")}";
+            case LogRollingInterval.Day:
+                return $"_{DateTime.Now.ToString("yyyy-MM-dd").Replace("-", "")}";
+            case LogRollingInterval.Week:
+                var culture = System.Globalization.CultureInfo.CurrentCulture;
+                var dateTimeFormat = culture.DateTimeFormat;
+                return $"_{DateTime.Now.ToString("yyyy").Replace("-", "")}-W{culture.Calendar.GetWeekOfYear(DateTime.Now, dateTimeFormat.CalendarWeekRule, dateTimeFormat.FirstDayOfWeek)}";
+            case LogRollingInterval.Month:
+                return $"_{DateTime.Now.ToString("yyyy-MM").Replace("-", "")}";
+            case LogRollingInterval.Year:
+                return $"_{DateTime.Now.ToString("yyyy")}";
+            default:
+                return "";
+        }
+    }
+}
