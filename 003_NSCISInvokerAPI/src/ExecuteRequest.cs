@@ -19,7 +19,7 @@ using System.Diagnostics;
 using System.Runtime;
 using Microsoft.Extensions.Configuration; // Added for IConfiguration
 using Microsoft.Extensions.Logging;
-using FileLogging;
+using Talrenix.FileLogging.LoggingProvider;
 
 namespace NS_CIS_Invoker_API
 {

@@ -1,0 +1,8 @@
+namespace NS_CIS_Invoker_API
+{
+    public enum ExecuteRequestResult
+    {
+        OK,
+        Error
+    }
+}
