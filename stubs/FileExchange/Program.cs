@@ -19,6 +19,7 @@ public static class Program
     {
         var app = WebApplication.CreateBuilder(args).Build();
         var documents = new ConcurrentDictionary<string, (Document Document, byte[] Data)>();
+        var contentTypes = new FileExtensionContentTypeProvider();
         var aliases = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string[]>>>(
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "aliases.json")))!;
 
@@ -36,7 +37,7 @@ public static class Program
         {
             var data = new MemoryStream();
             await request.Body.CopyToAsync(data);
-            if (!new FileExtensionContentTypeProvider().TryGetContentType(filename ?? "", out var mimeType))
+            if (!contentTypes.TryGetContentType(filename ?? "", out var mimeType))
             {
                 mimeType = "application/octet-stream";
             }
