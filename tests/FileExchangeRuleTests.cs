@@ -44,5 +44,6 @@ public class FileExchangeRuleTests
         Assert.Contains(BitConverter.ToString(data, 0, 10) + "... (truncated for preview)", preview);
         Assert.DoesNotContain(BitConverter.ToString(data, 0, 11), preview);
         Assert.Contains("\"Data\": \"00-01\"", new DocumentFile { Name = "b", Data = new byte[] { 0, 1 } }.ToString());
+        Assert.Contains("{NO DATA}", new Document().ToString());
     }
 }

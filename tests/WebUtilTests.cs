@@ -10,6 +10,7 @@ public class WebUtilTests
     public void AddQueryStringDropsNullsAndMergesIntoTheExistingQuery()
     {
         Assert.Equal("document?partner=A+B", WebUtil.AddQueryString("document", new Dictionary<string, string?> { ["partner"] = "A B", ["status"] = null }));
+        Assert.Equal("document/7?a=1&partner=P", WebUtil.AddQueryString("document/7?a=1", new Dictionary<string, string?> { ["partner"] = "P" }));
         Assert.Equal("http://host:80/api/document?a=1&partner=P",
             WebUtil.AddQueryString("http://host/api/document?a=1&partner=X", new Dictionary<string, string?> { ["partner"] = "P", ["a"] = null }));
     }
@@ -27,6 +28,7 @@ public class WebUtilTests
 
     [Theory]
     [InlineData("attachment; filename=\"a.pdf\"", "a.pdf")]
+    [InlineData("attachment; filename=\"my report.txt\"", "my report.txt")]
     [InlineData("\"my report.txt\"", "my report.txt")]
     [InlineData(null, "FILE_NAME_MISSING")]
     public void FileNameComesFromContentDisposition(string? contentDisposition, string fileName)
@@ -82,5 +84,12 @@ public class WebUtilTests
         Assert.Contains("Authorization: [REDACTED]", dump);
         Assert.Contains("x-other-api-key: [REDACTED]", dump);
         Assert.DoesNotContain("key123", dump);
+
+        // A text body is dumped before it is written, and can still be written afterwards.
+        request.Method = "POST";
+        request.ContentType = "text/plain";
+        request.ContentLength = 5;
+        Assert.Contains("{RAW DATA}", WebUtil.GetHttpWebRequestAsString(request));
+        request.GetRequestStream().Write("hello"u8);
     }
 }

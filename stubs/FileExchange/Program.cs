@@ -64,19 +64,10 @@ public static class Program
         app.MapGet("/document/{id}", (string id, string? partner) =>
             documents.TryGetValue(id, out var x) && IsPartner(x.Document, partner) ? Results.Ok(x.Document) : Results.NotFound());
 
-        app.MapGet("/document/{id}/file", (string id, HttpResponse response) =>
-        {
-            if (!documents.TryGetValue(id, out var x))
-            {
-                return Results.NotFound();
-            }
-            // The bare quoted name: FileExchangeService and WebReqFileExchangeService both read it.
-            if (x.Document.File!.Name != null)
-            {
-                response.Headers.ContentDisposition = "\"" + x.Document.File.Name + "\"";
-            }
-            return Results.Bytes(x.Data, x.Document.DataStream!.MimeType);
-        });
+        // The file name goes out as an attachment's filename parameter.
+        app.MapGet("/document/{id}/file", (string id) => documents.TryGetValue(id, out var x)
+            ? Results.Bytes(x.Data, x.Document.DataStream!.MimeType, x.Document.File!.Name)
+            : Results.NotFound());
 
         app.MapMethods("/document/{id}", new[] { "PATCH" }, (string id, string status, string? partner) =>
         {

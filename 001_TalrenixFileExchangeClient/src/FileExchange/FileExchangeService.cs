@@ -111,7 +111,7 @@ namespace Talrenix.FileExchangeClient.FileExchange
 
             // GetAsync leaves the status unchecked, so the following EnsureSuccessStatusCode is
             // what makes an error response throw HttpRequestException here.
-            var response = await _client.GetAsync(url);
+            using var response = await _client.GetAsync(url);
 
             response.EnsureSuccessStatusCode();
 

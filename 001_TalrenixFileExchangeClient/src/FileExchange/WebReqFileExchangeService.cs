@@ -10,6 +10,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 using Microsoft.Extensions.Logging;
 
@@ -88,7 +89,7 @@ namespace Talrenix.FileExchangeClient.FileExchange
                     req.ContentType = "application/octet-stream";
                     req.ContentLength = attachment.Length;
 
-                    Stream postStream = req.GetRequestStream();
+                    using Stream postStream = req.GetRequestStream();
                     postStream.Write(attachment, 0, attachment.Length);
                     postStream.Close();
                 }
@@ -155,12 +156,17 @@ namespace Talrenix.FileExchangeClient.FileExchange
                 // Keeps only the part before any parameters, e.g. "application/pdf; charset=x"
                 // gives "application/pdf".
                 string? mediaType = resp.Headers[HttpResponseHeader.ContentType]?.Split(";")[0].Trim();
-                // A missing or non-numeric Content-Length header leaves fileSize at 0; the size is
-                // never taken from the bytes actually read.
-                int.TryParse(resp.Headers[HttpResponseHeader.ContentLength], out int fileSize);
-                // The whole Content-Disposition value, with surrounding double quotes removed,
-                // serves as the name; it is null when the header is absent.
-                string? filename = contentDisposition?.Trim('"');
+                // A missing or non-numeric Content-Length header, as with a chunked reply, gives
+                // the number of bytes actually read.
+                if (!int.TryParse(resp.Headers[HttpResponseHeader.ContentLength], out int fileSize))
+                {
+                    fileSize = fileBytes.Length;
+                }
+                // The filename parameter, quoted or not, serves as the name; a header without one
+                // is taken whole with surrounding double quotes removed, and the name is null when
+                // the header is absent.
+                Match nameMatch = Regex.Match(contentDisposition ?? "", "filename=(?:\"(?<name>[^\"]+)\"|(?<name>[^;\\s\"]+))");
+                string? filename = nameMatch.Success ? nameMatch.Groups["name"].Value : contentDisposition?.Trim('"');
                 if (!string.IsNullOrEmpty(mediaType))
                 {
                     // Path.HasExtension returns false for a null name, so a reply without
@@ -309,7 +315,7 @@ namespace Talrenix.FileExchangeClient.FileExchange
                 // ContentLength must equal the bytes written below and is set before
                 // GetRequestStream opens the body.
                 req.ContentLength = fileContents.Length;
-                Stream postStream = req.GetRequestStream();
+                using Stream postStream = req.GetRequestStream();
                 postStream.Write(fileContents, 0, fileContents.Length);
                 postStream.Close();
 

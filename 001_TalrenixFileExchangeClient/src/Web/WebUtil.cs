@@ -34,9 +34,9 @@ namespace Talrenix.FileExchangeClient.Web
 
             // Create a placeholder base URI for relative paths
             UriBuilder builder;
-            // An absolute uri is edited directly. Anything else is set as the path of a throwaway
-            // absolute URI so that UriBuilder can handle it, and at the end only that path and the
-            // query are returned.
+            // An absolute uri is edited directly. Anything else has its path and query set on a
+            // throwaway absolute URI so that UriBuilder can handle it, and at the end only that path
+            // and the query are returned.
             var isAbsolute = Uri.TryCreate(uri, UriKind.Absolute, out var parsedUri);
 
             if (isAbsolute)
@@ -48,7 +48,8 @@ namespace Talrenix.FileExchangeClient.Web
                 // Use a dummy base to handle relative URIs
                 builder = new UriBuilder(new Uri("http://placeholder", UriKind.Absolute))
                 {
-                    Path = uri // Set the relative path
+                    Path = uri.Split('?')[0], // Set the relative path
+                    Query = uri.Split('?', 2).ElementAtOrDefault(1) // and any query it already has
                 };
             }
 
@@ -177,7 +178,8 @@ namespace Talrenix.FileExchangeClient.Web
 
         /// <summary>
         /// Returns empty text for a zero ContentLength, and {RAW DATA} when reading the request
-        /// stream throws.
+        /// stream throws. The stream is left open for the caller, who may not have written the
+        /// body yet.
         /// </summary>
         private static string GetRequestBodyAsString(HttpWebRequest request)
         {
@@ -188,8 +190,8 @@ namespace Talrenix.FileExchangeClient.Web
 
             try
             {
-                using (var stream = request.GetRequestStream())
-                using (var reader = new StreamReader(stream))
+                var stream = request.GetRequestStream();
+                using (var reader = new StreamReader(stream, leaveOpen: true))
                 {
                     return reader.ReadToEnd();
                 }
@@ -281,16 +283,17 @@ namespace Talrenix.FileExchangeClient.Web
 
                 if (!string.IsNullOrEmpty(contentDisposition))
                 {
-                    // Handle attachment-based Content-Disposition
-                    if (contentDisposition.Contains("attachment"))
+                    // Handle attachment-based Content-Disposition, or any with a filename parameter
+                    if (contentDisposition.Contains("attachment") || contentDisposition.Contains("filename="))
                     {
                         // Adjusted regex to handle various formats
-                        var match = Regex.Match(contentDisposition, "filename=\"?([^\"\\s]+)\"?");
-                        // The capture stops at the first quote or whitespace, so attachment;
-                        // filename="a.pdf" yields a.pdf.
+                        var match = Regex.Match(contentDisposition, "filename=(?:\"(?<name>[^\"]+)\"|(?<name>[^;\\s\"]+))");
+                        // A quoted name is taken whole up to its closing quote, so attachment;
+                        // filename="my report.pdf" yields my report.pdf; an unquoted one stops at
+                        // the first semicolon or whitespace.
                         if (match.Success)
                         {
-                            result = match.Groups[1].Value;
+                            result = match.Groups["name"].Value;
                         }
                         else if (logger != null)
                         {
@@ -299,8 +302,8 @@ namespace Talrenix.FileExchangeClient.Web
                     }
                     else
                     {
-                        // A header without attachment is taken whole as the name, with only the
-                        // quote characters stripped from its ends.
+                        // A header without attachment or filename is taken whole as the name, with
+                        // only the quote characters stripped from its ends.
                         result = contentDisposition.Trim('"'); // Fallback
                     }
                 }

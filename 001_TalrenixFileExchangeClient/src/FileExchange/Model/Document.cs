@@ -27,14 +27,14 @@ namespace Talrenix.FileExchangeClient.FileExchange.Model
         /// The preview replaces Sender.SentOn with a yyyy-MM-dd HH:mm:ss string from
         /// WebUtil.UnixTimeToDateTime and shortens the file data: a 30-byte payload shows its first
         /// 20 bytes as dashed hex pairs plus "... (truncated for preview)", while absent data shows
-        /// "{NO DATA}".
+        /// "{NO DATA}", as does an absent file part; an absent sender part shows null values.
         /// </summary>
         public override string ToString()
         {
             var senderNewModel = new
             {
-                Key = Sender.Key,
-                SentOn = WebUtil.UnixTimeToDateTime(Sender.SentOn).ToString("yyyy-MM-dd HH:mm:ss")
+                Key = Sender?.Key,
+                SentOn = Sender != null ? WebUtil.UnixTimeToDateTime(Sender.SentOn).ToString("yyyy-MM-dd HH:mm:ss") : null
             };
 
             var newModel = new
@@ -42,9 +42,9 @@ namespace Talrenix.FileExchangeClient.FileExchange.Model
                 DataStream,
                 File = new
                 {
-                    File.Name,
-                    File.Size,
-                    Data = File.Data != null ?
+                    Name = File?.Name,
+                    Size = File?.Size,
+                    Data = File?.Data != null ?
                         (File.Data.Length > 20 ? BitConverter.ToString(File.Data, 0, 20) + "... (truncated for preview)" : BitConverter.ToString(File.Data)) :
                         "{NO DATA}"
                 },
