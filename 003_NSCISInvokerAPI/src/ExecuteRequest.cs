@@ -407,7 +407,7 @@ namespace NS_CIS_Invoker_API
                                 cisDatastream.Code,
                                 new XAttribute(XNamespace.Xmlns + "xsi", xsi),
                                 new XElement("BogfoeringskredsNr", cisDatastream.AliasValue),
-                                new XElement("UdtraeksTidspunkt", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ")),
+                                new XElement("UdtraeksTidspunkt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)),
                                 new XElement("ModtagerId", receiverId)
                            )
                         );

@@ -39,10 +39,15 @@ namespace NS_CIS_Invoker_API.SQL
             dataAdapter.ReturnProviderSpecificTypes = returnProviderSpecificTypes;
 
             //  FILL DATA TABLE
-            dataAdapter.Fill(dataTable);
-
-            //  CLOSE THE CONNECTION
-            SQLDBConnection.Close();
+            try
+            {
+                dataAdapter.Fill(dataTable);
+            }
+            finally
+            {
+                //  CLOSE THE CONNECTION, ALSO WHEN THE FILL FAILS
+                SQLDBConnection.Close();
+            }
 
             //  CLEAN UP
             dataAdapter = null;
