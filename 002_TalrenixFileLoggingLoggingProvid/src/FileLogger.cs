@@ -14,6 +14,11 @@ public class FileLogger : ILogger
     private readonly object _lock;
 
     /// <summary>
+    ///     The provider that created this logger and rolls its log file
+    /// </summary>
+    internal FileLoggingProvider? Provider { get; init; }
+
+    /// <summary>
     ///     Constructor for FileLogger given a StreamWriter
     /// </summary>
     /// <param name="lockObj">The object to lock on while logging</param>
@@ -53,11 +58,11 @@ public class FileLogger : ILogger
     {
         var previousScope = _currentScope.Value;
         _currentScope.Value = state?.ToString();
-        _scopeDepth++;
+        Interlocked.Increment(ref _scopeDepth);
         return new LoggingScope(() =>
         {
             _currentScope.Value = previousScope;
-            _scopeDepth--;
+            Interlocked.Decrement(ref _scopeDepth);
         });
     }
 
@@ -124,16 +129,17 @@ public class FileLogger : ILogger
             message = Environment.NewLine + message;
         }
 
-        // Lock on this and write to file or open writer
+        // Lock on this and write to file or open writer, of the file the provider has rolled to
         lock (_lock)
         {
-            if (_writer != null)
+            var (writer, filePath) = Provider?.CurrentLogFile() ?? (_writer, _filePath);
+            if (writer != null)
             {
-                _writer?.WriteLine(message);
+                writer?.WriteLine(message);
             }
             else
             {
-                File.AppendAllText(_filePath, message + Environment.NewLine);
+                File.AppendAllText(filePath, message + Environment.NewLine);
             }
         }
 

@@ -8,10 +8,13 @@ public class FileLoggingProvider : ILoggerProvider
     public const int LOGLEVELPAD = 12;
     public const int CATEGORYNAMEPAD = 20;
 
-    private readonly string _absoluteLogFilePath = "";
+    private string _absoluteLogFilePath = "";
+    private string _logFileName = "";
+    private string _logFilePath = "";
+    private LogRollingInterval _interval;
     private readonly bool _keepFileStreamOpen;
     private readonly List<LogLevel> _enabledLogLevels;
-    private readonly StreamWriter? _writer;
+    private StreamWriter? _writer;
     private readonly object _lock = new();
 
 
@@ -127,10 +130,34 @@ public class FileLoggingProvider : ILoggerProvider
 
         if (_keepFileStreamOpen)
         {
-            return new FileLogger(_lock, _writer, categoryName, _enabledLogLevels);
+            return new FileLogger(_lock, _writer, categoryName, _enabledLogLevels) { Provider = this };
         }
 
-        return new FileLogger(_lock, _absoluteLogFilePath, categoryName, _enabledLogLevels);
+        return new FileLogger(_lock, _absoluteLogFilePath, categoryName, _enabledLogLevels) { Provider = this };
+    }
+
+    /// <summary>
+    ///     The log file to write to now. When the rolling interval names another file than the current one, move to it
+    ///     and reopen the writer if the file stream is kept open. Called while holding the lock.
+    /// </summary>
+    /// <returns>The open writer, or null, and the absolute log file path</returns>
+    internal (StreamWriter? writer, string filePath) CurrentLogFile()
+    {
+        if (_interval is not (LogRollingInterval.None or LogRollingInterval.ApplicationStart))
+        {
+            var absoluteLogFilePath = SetupLogFile(_logFileName, _logFilePath, _interval);
+            if (absoluteLogFilePath != _absoluteLogFilePath)
+            {
+                _absoluteLogFilePath = absoluteLogFilePath;
+                if (_keepFileStreamOpen)
+                {
+                    _writer?.Dispose();
+                    _writer = new StreamWriter(_absoluteLogFilePath, true) { AutoFlush = true };
+                }
+            }
+        }
+
+        return (_writer, _absoluteLogFilePath);
     }
 
     /// <summary>
@@ -157,6 +184,7 @@ public class FileLoggingProvider : ILoggerProvider
     {
         ArgumentException.ThrowIfNullOrEmpty(logFileName);
         ArgumentException.ThrowIfNullOrEmpty(logFilePath);
+        (_logFileName, _logFilePath, _interval) = (logFileName, logFilePath, interval);
 
         // Set the path up in the event that an exception is generated 
         var absoluteLogFilePath = logFilePath + logFileName;
