@@ -137,23 +137,20 @@ public class FileLoggingProvider : ILoggerProvider
     }
 
     /// <summary>
-    ///     The log file to write to now. When the rolling interval names another file than the current one, move to it
-    ///     and reopen the writer if the file stream is kept open. Called while holding the lock.
+    ///     The log file to write to now. When the rolling interval names another file than the current one, set that
+    ///     file up and reopen the writer if the file stream is kept open. Called while holding the lock.
     /// </summary>
     /// <returns>The open writer, or null, and the absolute log file path</returns>
     internal (StreamWriter? writer, string filePath) CurrentLogFile()
     {
-        if (_interval is not (LogRollingInterval.None or LogRollingInterval.ApplicationStart))
+        if (_interval is not (LogRollingInterval.None or LogRollingInterval.ApplicationStart)
+            && !Path.GetFileNameWithoutExtension(_absoluteLogFilePath).EndsWith(CalculateRollingIntervalFilenameSubstring(_interval)))
         {
-            var absoluteLogFilePath = SetupLogFile(_logFileName, _logFilePath, _interval);
-            if (absoluteLogFilePath != _absoluteLogFilePath)
+            _absoluteLogFilePath = SetupLogFile(_logFileName, _logFilePath, _interval);
+            if (_keepFileStreamOpen)
             {
-                _absoluteLogFilePath = absoluteLogFilePath;
-                if (_keepFileStreamOpen)
-                {
-                    _writer?.Dispose();
-                    _writer = new StreamWriter(_absoluteLogFilePath, true) { AutoFlush = true };
-                }
+                _writer?.Dispose();
+                _writer = new StreamWriter(_absoluteLogFilePath, true) { AutoFlush = true };
             }
         }
 

@@ -165,7 +165,7 @@ namespace Talrenix.FileExchangeClient.FileExchange
                 // The filename parameter, quoted or not, serves as the name; a header without one
                 // is taken whole with surrounding double quotes removed, and the name is null when
                 // the header is absent.
-                Match nameMatch = Regex.Match(contentDisposition ?? "", "filename=(?:\"(?<name>[^\"]+)\"|(?<name>[^;\\s\"]+))");
+                Match nameMatch = WebUtil.ContentDispositionFileName.Match(contentDisposition ?? "");
                 string? filename = nameMatch.Success ? nameMatch.Groups["name"].Value : contentDisposition?.Trim('"');
                 if (!string.IsNullOrEmpty(mediaType))
                 {

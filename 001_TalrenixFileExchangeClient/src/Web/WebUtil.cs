@@ -22,6 +22,13 @@ namespace Talrenix.FileExchangeClient.Web
     public class WebUtil
     {
         /// <summary>
+        /// The filename parameter of a Content-Disposition header as its "name" group: a quoted
+        /// name is taken whole up to its closing quote, so attachment; filename="my report.pdf"
+        /// yields my report.pdf; an unquoted one stops at the first semicolon or whitespace.
+        /// </summary>
+        internal static readonly Regex ContentDispositionFileName = new Regex("filename=(?:\"(?<name>[^\"]+)\"|(?<name>[^;\\s\"]+))");
+
+        /// <summary>
         /// Merges the non-null values from queryString into any query already on uri and returns
         /// the result; a relative uri comes back relative. For example, partner A with status null
         /// gives a query part of ?partner=A, because the null entry is dropped, and values are
@@ -287,10 +294,7 @@ namespace Talrenix.FileExchangeClient.Web
                     if (contentDisposition.Contains("attachment") || contentDisposition.Contains("filename="))
                     {
                         // Adjusted regex to handle various formats
-                        var match = Regex.Match(contentDisposition, "filename=(?:\"(?<name>[^\"]+)\"|(?<name>[^;\\s\"]+))");
-                        // A quoted name is taken whole up to its closing quote, so attachment;
-                        // filename="my report.pdf" yields my report.pdf; an unquoted one stops at
-                        // the first semicolon or whitespace.
+                        var match = ContentDispositionFileName.Match(contentDisposition);
                         if (match.Success)
                         {
                             result = match.Groups["name"].Value;
