@@ -135,7 +135,7 @@ public class FileLogger : ILogger
             var (writer, filePath) = Provider?.CurrentLogFile() ?? (_writer, _filePath);
             if (writer != null)
             {
-                writer?.WriteLine(message);
+                writer.WriteLine(message);
             }
             else
             {
@@ -164,8 +164,8 @@ public class FileLogger : ILogger
     /// <returns></returns>
     private static (string, string) PadNames(string categoryName, string logLevel)
     {
-        var numberOfCatDashes = categoryName.Length < 20 ? (int)Math.Ceiling((20 - categoryName.Length) / 2.0) : 0;
-        var numberOfLogLvlDashes = logLevel.Length < 12 ? (int)Math.Ceiling((12 - logLevel.Length) / 2.0) : 0;
+        var numberOfCatDashes = categoryName.Length < FileLoggingProvider.CATEGORYNAMEPAD ? (int)Math.Ceiling((FileLoggingProvider.CATEGORYNAMEPAD - categoryName.Length) / 2.0) : 0;
+        var numberOfLogLvlDashes = logLevel.Length < FileLoggingProvider.LOGLEVELPAD ? (int)Math.Ceiling((FileLoggingProvider.LOGLEVELPAD - logLevel.Length) / 2.0) : 0;
         var catPad = new string(' ', numberOfCatDashes);
         var logLvlPad = new string(' ', numberOfLogLvlDashes);
 
@@ -194,11 +194,11 @@ public class FileLogger : ILogger
             }
 
             char[] padStrCharArr = padStr.ToCharArray();
-            padStrCharArr[i] = Convert.ToChar("-");
+            padStrCharArr[i] = '-';
             padStr = new string(padStrCharArr);
 
             char[] padStrRightCharArr = padStrRight.ToCharArray();
-            padStrRightCharArr[^(i + 1)] = Convert.ToChar("-");
+            padStrRightCharArr[^(i + 1)] = '-';
             padStrRight = new string(padStrRightCharArr);
         }
 

@@ -215,8 +215,7 @@ public class FileLoggingProvider : ILoggerProvider
         {
             if (!File.Exists(absoluteLogFilePath))
             {
-                var file = File.Create(absoluteLogFilePath);
-                file.Dispose();
+                File.Create(absoluteLogFilePath).Dispose();
             }
         }
         catch (Exception ex)
