@@ -146,14 +146,12 @@ namespace Talrenix.FileExchangeClient.FileExchange
             // The whole file is buffered in memory as one byte array.
             var fileContents = await response.Content.ReadAsByteArrayAsync();
 
-            var result = new DocumentFile
+            return new DocumentFile
             {
                 Name = fileName,
                 Size = (int)fileSize,
                 Data = fileContents
             };
-
-            return result;
         }
 
         // Patch /document/{id}

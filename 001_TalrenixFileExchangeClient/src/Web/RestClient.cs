@@ -112,8 +112,7 @@ namespace Talrenix.FileExchangeClient.Web
             {
                 // Only transport failures such as timeouts reach the catch block. An HTTP error
                 // status returns normally, and the caller must check it, as DownloadFile does.
-                var response = await _httpClient.SendAsync(request);
-                return response;
+                return await _httpClient.SendAsync(request);
             }
             catch (Exception ex)
             {

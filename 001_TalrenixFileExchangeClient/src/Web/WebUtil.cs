@@ -345,8 +345,7 @@ namespace Talrenix.FileExchangeClient.Web
                         dateTime = dateTime.Value.ToUniversalTime();
                     }
 
-                    DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                    TimeSpan timeSpan = dateTime.Value - unixEpoch;
+                    TimeSpan timeSpan = dateTime.Value - DateTime.UnixEpoch;
                     return (long)timeSpan.TotalSeconds; // Cast to long explicitly
                 }
                 return 0;
@@ -363,8 +362,7 @@ namespace Talrenix.FileExchangeClient.Web
         /// </summary>
         public static DateTime UnixTimeToDateTime(long unixTime)
         {
-            DateTime baseTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return baseTime.AddSeconds(unixTime);
+            return DateTime.UnixEpoch.AddSeconds(unixTime);
         }
 
         /// <summary>

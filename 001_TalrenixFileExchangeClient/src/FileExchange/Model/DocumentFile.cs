@@ -34,8 +34,7 @@ namespace Talrenix.FileExchangeClient.FileExchange.Model
                 Data = dataValue
             };
 
-            string jsonString = JsonSerializer.Serialize(newModel, options);
-            return jsonString;
+            return JsonSerializer.Serialize(newModel, options);
         }
     }
 }

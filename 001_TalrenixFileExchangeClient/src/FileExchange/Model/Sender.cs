@@ -21,7 +21,7 @@ namespace Talrenix.FileExchangeClient.FileExchange.Model
         {
             var newModel = new
             {
-                Key = Key,
+                Key,
                 SentOn = WebUtil.UnixTimeToDateTime(SentOn).ToString("yyyy-MM-dd HH:mm:ss")
             };
 
