@@ -17,7 +17,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Diagnostics;
 using System.Runtime;
-using Microsoft.Extensions.Configuration; // Added for IConfiguration
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Talrenix.FileLogging.LoggingProvider;
 
@@ -28,8 +28,8 @@ namespace NS_CIS_Invoker_API
         public static string UsingCompany = string.Empty;
 
         public static (ExecuteRequestResult, string) Invoke(
-            Microsoft.Extensions.Configuration.IConfiguration configuration,
-            Microsoft.Extensions.Logging.ILogger logger,
+            IConfiguration configuration,
+            ILogger logger,
             NSDBContext dbContext,
             string server,
             string database,
@@ -297,7 +297,6 @@ namespace NS_CIS_Invoker_API
                                     }
                                 }
                             }
-                            // Possibly after foreach (var exportLine in cisDatastream.lines.Where(x => x.Indentation == 0))
                             var procAfterLoop = Process.GetCurrentProcess();
                             logger.LogInformation($"[MemStat] WorkingSet64 = {procAfterLoop.WorkingSet64 / 1024 / 1024.0:F1} MB, " +
                             $"PrivateMemorySize64 = {procAfterLoop.PrivateMemorySize64 / 1024 / 1024.0:F1} MB");
@@ -736,7 +735,7 @@ namespace NS_CIS_Invoker_API
         byte[] xmlPayloadBytes,
         string oedupFilename)
         {
-            Talrenix.FileExchangeClient.FileExchange.Model.Document? document = null;
+            Document? document = null;
 
             if (xmlPayloadBytes != null)
             {

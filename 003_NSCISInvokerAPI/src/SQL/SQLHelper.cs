@@ -75,7 +75,7 @@ namespace NS_CIS_Invoker_API.SQL
             query._XmlElement = currentLine.XMLTableName;
             query._XmlRoot = currentLine.XMLRootName;
 
-            // Tilfřj fra tabellen (eller det nődvendige til join)
+            // Tilføj fra tabellen (eller det nødvendige til join)
             if (currentLine.RelatesToLineNo==0) query.AddFromTable("[" + currentLine.DataStream.regnskab + "$" + currentLine.SQLTableName + "] AS " + currentLine.Alias);
             else query.AddFromTable("[" + currentLine.parentLine.DataStream.regnskab + "$" + currentLine.parentLine.SQLTableName + "] AS " + currentLine.parentLine.Alias + currentLine.LineNo);
             
@@ -105,7 +105,7 @@ namespace NS_CIS_Invoker_API.SQL
                         // Er sorteringsfeltet til entry o.
                         if ((currentLine.DataStream.Type == 1) && (query.SetEntryNoField(currentField.XmlFieldName.Replace(" ", string.Empty).Replace("(", string.Empty).Replace(")", string.Empty))))
                         {
-                            // Hvis det er færste gang, kan vi nřjes med at queriefeltet er stšrre end dets seneste export
+                            // Hvis det er første gang, kan vi nøjes med at queriefeltet er større end dets seneste export
                             if (p_EntryNoFrom == 0) {
                                 query.AddWhereClause(currentLine.Alias + ".[" + currentField.SqlFieldName + "] > " + currentLine.DataStream.LastToEntryNo);
                             } else
@@ -161,11 +161,9 @@ namespace NS_CIS_Invoker_API.SQL
         }
 
         static private string NavFilter2SqlFilter(string sqlCol, string navFilter) {
-            string sql = "";
             NavisionFilter filter = new NavisionFilter(navFilter);
             filter.Tokenize();
-            sql = filter.GetSqlString(sqlCol);
-            return sql;
+            return filter.GetSqlString(sqlCol);
         }
     }
 }
