@@ -243,7 +243,7 @@ public class FileLoggingProvider : ILoggerProvider
             case LogRollingInterval.Week:
                 var culture = System.Globalization.CultureInfo.CurrentCulture;
                 var dateTimeFormat = culture.DateTimeFormat;
-                return $"_{DateTime.Now.ToString("yyyy").Replace("-", "")}-W{culture.Calendar.GetWeekOfYear(DateTime.Now, dateTimeFormat.CalendarWeekRule, dateTimeFormat.FirstDayOfWeek)}";
+                return $"_{DateTime.Now.ToString("yyyy")}-W{culture.Calendar.GetWeekOfYear(DateTime.Now, dateTimeFormat.CalendarWeekRule, dateTimeFormat.FirstDayOfWeek)}";
             case LogRollingInterval.Month:
                 return $"_{DateTime.Now.ToString("yyyy-MM").Replace("-", "")}";
             case LogRollingInterval.Year:
